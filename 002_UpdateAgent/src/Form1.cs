@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows.Forms;
-using CipherLab.Util;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.IO;
@@ -104,10 +103,10 @@ namespace UpdateAgent
 
             for (int i = 0; i < fileList.Count; i++)
             {
-                FileCopy("\\" + SDPath + "\\_CIPHERLAB_\\OS\\" + fileList[iTransNumber], "\\SYSTEM\\" + fileList[iTransNumber]);
+                FileCopy("\\" + SDPath + "\\_TALVAVEL_\\OS\\" + fileList[iTransNumber], "\\SYSTEM\\" + fileList[iTransNumber]);
             }
 
-            if (Directory.Exists("\\" + SDPath + "\\_CIPHERLAB_\\HP"))
+            if (Directory.Exists("\\" + SDPath + "\\_TALVAVEL_\\HP"))
             {
                 titleLabel.Text = "Update HP...";
                 update_progressBar.Value = 0;
@@ -115,7 +114,7 @@ namespace UpdateAgent
                 fileTotalSize = 0;
                 readPosition = 0;
                 
-                CopyHPFile("\\" + SDPath + "\\_CIPHERLAB_\\HP");
+                CopyHPFile("\\" + SDPath + "\\_TALVAVEL_\\HP");
             }
             else
             {
@@ -194,10 +193,10 @@ namespace UpdateAgent
         {
             XmlDocument xmldoc = new XmlDocument();
 
-            if (!File.Exists(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\UpdateAgent.xml"))
+            if (!File.Exists(Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath) + "\\UpdateAgent.xml"))
                 return;
 
-            xmldoc.Load(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\UpdateAgent.xml");
+            xmldoc.Load(Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath) + "\\UpdateAgent.xml");
 
             try
             {
@@ -234,7 +233,7 @@ namespace UpdateAgent
             SDPath = RWNSKey.GetValue("Folder").ToString();
             RWNSKey.Close();
 
-            if (!File.Exists("\\" + SDPath + "\\_CIPHERLAB_\\OS\\FL"))
+            if (!File.Exists("\\" + SDPath + "\\_TALVAVEL_\\OS\\FL"))
             {
                 return false;
             }
@@ -243,7 +242,7 @@ namespace UpdateAgent
             int updateImageType = 0;
             try
             {
-                StreamReader strmV = File.OpenText("\\" + SDPath + "\\_CIPHERLAB_\\OS\\version.cip");
+                StreamReader strmV = File.OpenText("\\" + SDPath + "\\_TALVAVEL_\\OS\\version.cip");
                 string checkTemp = strmV.ReadLine();
                 string[] versionTemp = checkTemp.Split('.');
                 if (versionTemp[3] == "60")
@@ -263,7 +262,7 @@ namespace UpdateAgent
             #endregion
 
             #region buildFileList
-            StreamReader strmL = File.OpenText("\\" + SDPath + "\\_CIPHERLAB_\\OS\\FL");
+            StreamReader strmL = File.OpenText("\\" + SDPath + "\\_TALVAVEL_\\OS\\FL");
             while (!strmL.EndOfStream)
             {
                 fileList.Add(strmL.ReadLine());
@@ -311,7 +310,7 @@ namespace UpdateAgent
                 {
                     return false;
                 }
-                if (!File.Exists("\\" + SDPath + "\\_CIPHERLAB_\\OS\\" + fileList[i]))
+                if (!File.Exists("\\" + SDPath + "\\_TALVAVEL_\\OS\\" + fileList[i]))
                 {
                     return false;
                 }
@@ -322,7 +321,7 @@ namespace UpdateAgent
 
             foreach (string sFilePath in fileList.ToArray())
             {
-                FileStream fileReadStream = new FileStream("\\" + SDPath + "\\_CIPHERLAB_\\OS\\" + sFilePath, FileMode.Open, FileAccess.Read);
+                FileStream fileReadStream = new FileStream("\\" + SDPath + "\\_TALVAVEL_\\OS\\" + sFilePath, FileMode.Open, FileAccess.Read);
                 fileTotalSize = fileTotalSize + fileReadStream.Length;
                 fileReadStream.Close();
             }

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using CipherLab.Util;    
 using System.Runtime.InteropServices;
 
 namespace UpdateAgent
