@@ -208,6 +208,35 @@ namespace OSUpdate.Tests
         }
 
         [Fact]
+        public void SdCard_IsInstalledByTheUpdateAgent()
+        {
+            string card = Files.NewFolder("card");
+            WriteCard(card, Files.Package("1.0.0.60", "NK.bin"), Files.Splash());
+            // UpdatePackages copies these from beside OSUpdateTool.exe, which here is the test host.
+            string tool = Path.GetDirectoryName(typeof(OSUpdateForm).Assembly.Location).Replace(Path.Combine("tests", "bin"), Path.Combine("001_EvlaZo", "src", "OSUpdateTool", "bin"));
+            Assert.True(File.Exists(Path.Combine(tool, "UpdateAgent.exe")));
+            Assert.True(File.Exists(Path.Combine(tool, "UpdateAgent.xml")));
+
+            string log = Agent.Prepare();
+            Agent.UseCard(card, CE);
+            UpdateAgent.Form1 agent = Agent.Open();
+            try
+            {
+                Agent.Install(agent, log, "COLDBOOT");
+                string os = Path.Combine(card, "_TALVAVEL_", "OS");
+                foreach (string name in new string[] { "NK.bin", "version.cip", "VLOGO.bmp" })
+                {
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(os, name)), File.ReadAllBytes("/SYSTEM/" + name));
+                }
+            }
+            finally
+            {
+                agent.Close();
+                Agent.RemovePartitions();
+            }
+        }
+
+        [Fact]
         public void Update_ChecksTheChoiceAndTheTargetFirst()
         {
             Button update = Get<Button>("update_button");

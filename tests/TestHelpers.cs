@@ -4,6 +4,8 @@ using System.IO.Compression;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Win32;
+using UpdateAgent;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -158,6 +160,68 @@ namespace OSUpdate.Tests
             string path = Path.Combine(NewFolder("splash"), "logo.bmp");
             File.WriteAllBytes(path, Content("logo.bmp", 3000));
             return path;
+        }
+    }
+
+    /// <summary>
+    /// The update agent's side: Unlock.exe on PATH with its log, the card in the registry,
+    /// and \SYSTEM and \CAB, which are /SYSTEM and /CAB under MONO_IOMAP=all.
+    /// </summary>
+    static class Agent
+    {
+        public const string CE = "{733fbced-d7f5-46db-99d5-b96a8a7efdb8}";
+        public static readonly string[] Partitions = { "/SYSTEM", "/CAB" };
+
+        /// <summary>
+        /// Gives the log that Unlock.exe writes from now on.
+        /// </summary>
+        public static string Prepare()
+        {
+            string bin = Path.GetDirectoryName(typeof(Form1).Assembly.Location);
+            string path = Environment.GetEnvironmentVariable("PATH");
+            if (!path.StartsWith(bin + ":"))
+            {
+                Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            }
+            string log = Path.Combine(Files.NewFolder("unlock"), "unlock.log");
+            Environment.SetEnvironmentVariable("UNLOCK_LOG", log);
+            Environment.SetEnvironmentVariable("WINCE_PLATFORM", null);
+            RemovePartitions();
+            return log;
+        }
+
+        public static void RemovePartitions()
+        {
+            foreach (string partition in Partitions)
+            {
+                if (Directory.Exists(partition))
+                {
+                    Directory.Delete(partition, true);
+                }
+            }
+        }
+
+        public static void UseCard(string card, string platform)
+        {
+            Registry.LocalMachine.CreateSubKey(@"System\StorageManager\Profiles\SDMemory").SetValue("Folder", card.TrimStart('/').Replace('/', '\\'));
+            Registry.LocalMachine.CreateSubKey("Windows CE Tools").SetValue("Platform", platform);
+        }
+
+        public static Form1 Open()
+        {
+            Form1 agent = new Form1();
+            agent.Show();
+            Application.DoEvents();
+            return agent;
+        }
+
+        /// <summary>
+        /// Presses Yes, then waits for Unlock.exe's last call.
+        /// </summary>
+        public static void Install(Form1 agent, string log, string lastCall)
+        {
+            Ui.Press(Ui.Get<Button>(agent, "updateButton"));
+            Ui.WaitFor(delegate { return File.Exists(log) && Array.IndexOf(File.ReadAllLines(log), lastCall) >= 0; });
         }
     }
 }

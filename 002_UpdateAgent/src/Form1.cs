@@ -124,7 +124,9 @@ namespace UpdateAgent
 
         private void CopyHPFile(string filePath)
         {
-            
+            // Only the first call sends, once its subfolders have added their files too.
+            bool bFirstCall = !onceBool;
+            onceBool = true;
             foreach (string subDir in Directory.GetDirectories(filePath))
             {
                 CopyHPFile(subDir);
@@ -140,7 +142,7 @@ namespace UpdateAgent
                 fileArray.Add(sFilePath);
             }
 
-            if (!onceBool)
+            if (bFirstCall)
             {
                 TransferHPFile();
                 onceBool = true;
