@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 using OSUpdateTool;
@@ -14,7 +14,7 @@ namespace OSUpdate.Tests
     /// </summary>
     public class OSUpdateFormTests : IDisposable
     {
-        private const string CE = "{733fbced-d7f5-46db-99d5-b96a8a7efdb8}";
+        private const string CE = Agent.CE;
         private const string MOBILE = "{8786CEC0-7256-413A-BAA3-39B5F435A826}";
         private const string TAURUS = "{8007c3cf-78a8-44bf-99d0-d26980477a1a}";
         private readonly OSUpdateForm form;
@@ -23,7 +23,8 @@ namespace OSUpdate.Tests
         public OSUpdateFormTests()
         {
             Environment.SetEnvironmentVariable("RAPI_DEVICE", null);
-            Files.NewFolder("start");
+            // Files points Mono's registry at a folder of the tests' before the form reads it.
+            RuntimeHelpers.RunClassConstructor(typeof(Files).TypeHandle);
             form = new OSUpdateForm();
             form.Show();
         }
