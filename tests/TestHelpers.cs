@@ -52,11 +52,7 @@ namespace OSUpdate.Tests
         public static void Idle(int milliseconds)
         {
             DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
-            while (DateTime.Now < end)
-            {
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
+            WaitFor(delegate { return DateTime.Now >= end; });
         }
 
         /// <summary>

@@ -24,7 +24,6 @@ namespace OSUpdate.Tests
         public void Dispose()
         {
             Agent.RemovePartitions();
-            Environment.SetEnvironmentVariable("WINCE_PLATFORM", null);
         }
 
         /// <summary>
