@@ -47,6 +47,15 @@ namespace OSUpdate.Tests
         }
 
         [Fact]
+        public void Background_IsTheColourWithoutAnImage()
+        {
+            ImageButton button = new ImageButton();
+            button.BackgroundColor = Color.Red;
+            button.Size = new Size(60, 20);
+            Assert.Equal(Color.Red.ToArgb(), Paint(button).GetPixel(30, 10).ToArgb());
+        }
+
+        [Fact]
         public void Text_IsDrawnAtItsAlignment()
         {
             Bitmap white = new Bitmap(200, 20);

@@ -179,6 +179,58 @@ namespace OSUpdate.Tests
         }
 
         [Fact]
+        public void UpdateThroughUsb_FlagsAndColdBootsOnlyAfterAnImage()
+        {
+            // A splash alone, after an image went to an SD card, is sent with no flag or cold boot.
+            WriteCard(Files.NewFolder("card"), Files.Package("1.0.0.60", "NK.bin"), null);
+            Ui.Press(Get<RadioButton>("usb_radioButton"));
+            Connect(CE);
+            WaitForTarget("Device CE connect");
+            Choose(null, Files.Splash());
+            UpdateAndWait();
+            string system = Path.Combine(device, "SYSTEM");
+            Assert.Equal("Transfer Complete", Get<Label>("update_label").Text);
+            Assert.True(File.Exists(Path.Combine(system, "VLOGO.bmp")));
+            Assert.False(File.Exists(Path.Combine(system, "CP60Flag.111")));
+            Assert.DoesNotContain("Unlock.exe COLDBOOT", Processes());
+
+            // A mobile image is named Flash.bin.
+            SetPlatform(MOBILE);
+            WaitForTarget("Device Mobile connect");
+            Choose(Files.Package("1.0.0.60", "Flash.bin"), null);
+            UpdateAndWait();
+            Assert.True(File.Exists(Path.Combine(system, "CP60Flag.111")));
+            Assert.Contains("Unlock.exe COLDBOOT", Processes());
+        }
+
+        [Fact]
+        public void UpdateThroughUsb_EndsARunThatCannotSendAFile()
+        {
+            Connect(CE);
+            WaitForTarget("Device CE connect");
+            // An empty file, in the package or as the splash, cancels the run.
+            string emptySplash = Path.Combine(Files.NewFolder("splash"), "empty.bmp");
+            File.WriteAllBytes(emptySplash, new byte[0]);
+            foreach (string[] choice in new string[][] { new string[] { Files.Package("1.0.0.60", "NK.bin", "empty.bin"), null }, new string[] { null, emptySplash } })
+            {
+                Choose(choice[0], choice[1]);
+                UpdateAndWait();
+                Assert.Equal("Transfer Cancel", Get<Label>("update_label").Text);
+                Assert.True(Get<Button>("update_button").Visible);
+            }
+
+            // The device can't create the splash where a folder takes its name.
+            string taken = Path.Combine(device, "SYSTEM", "VLOGO.bmp");
+            File.Delete(taken);
+            Directory.CreateDirectory(taken);
+            Choose(null, Files.Splash());
+            UpdateAndWait();
+            Assert.True(Get<Button>("update_button").Visible);
+            Assert.False(File.Exists(Path.Combine(device, "SYSTEM", "CP60Flag.111")));
+            Assert.DoesNotContain("Unlock.exe COLDBOOT", Processes());
+        }
+
+        [Fact]
         public void UpdateThroughSdCard_WritesPackageAndFileList()
         {
             string card = Files.NewFolder("card");
@@ -250,7 +302,7 @@ namespace OSUpdate.Tests
             Get<CheckBox>("splash_checkbox").Checked = true;
             Assert.Equal("Please choose splash", Ui.MessageOf(update));
 
-            // The device goes away after Update was enabled, and the tick unlocks the form.
+            // The device goes away after Update was enabled.
             Choose(package, null);
             Connect(CE);
             WaitForTarget("Device CE connect");

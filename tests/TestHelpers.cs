@@ -136,7 +136,7 @@ namespace OSUpdate.Tests
 
         /// <summary>
         /// A .clp package: version.cip with the version, and each named file of 1000 bytes
-        /// but NK.bin, which takes more than one 409600-byte read.
+        /// but NK.bin, which takes more than one 409600-byte read, and an empty*, which is empty.
         /// </summary>
         public static string Package(string version, params string[] names)
         {
@@ -144,7 +144,7 @@ namespace OSUpdate.Tests
             File.WriteAllText(Path.Combine(folder, "version.cip"), version + "\r\n");
             foreach (string name in names)
             {
-                File.WriteAllBytes(Path.Combine(folder, name), Content(name, name == "NK.bin" ? 500000 : 1000));
+                File.WriteAllBytes(Path.Combine(folder, name), Content(name, name == "NK.bin" ? 500000 : name.StartsWith("empty") ? 0 : 1000));
             }
             string package = folder + ".clp";
             ZipFile.CreateFromDirectory(folder, package);

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using UpdateAgent;
 using Xunit;
 
@@ -128,11 +129,24 @@ namespace OSUpdate.Tests
         }
 
         [Fact]
+        public void Yes_InstallsOnADeviceWithoutAPlatformValue()
+        {
+            Card("1.0.0.60", "NK.bin");
+            Registry.LocalMachine.DeleteSubKeyTree("Windows CE Tools");
+            Form1 agent = Agent.Open();
+            Agent.Install(agent, log, "COLDBOOT");
+
+            Assert.Equal(Files.Content("NK.bin", 100000), File.ReadAllBytes("/SYSTEM/NK.bin"));
+            agent.Close();
+        }
+
+        [Fact]
         public void Yes_RefusesACardThatDoesNotFit()
         {
             Refused("File not exist.", delegate { File.Delete(Path.Combine(Card("1.0.0.60", "NK.bin"), "FL")); });
             Refused("File not exist.", delegate { Card(null, "NK.bin"); });
             Refused("Unavailable Image", delegate { Card("1.0.0.60", "FLASH.bin"); });
+            Refused("Unavailable Image", delegate { Card("1.0.0.60", "Flash.bin"); });
             Refused("Unavailable Image", delegate
             {
                 Card("1.0.0.60", "NK.bin");

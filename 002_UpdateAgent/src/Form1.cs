@@ -242,9 +242,10 @@ namespace UpdateAgent
 
             #region checkDeviceType
             int updateImageType = 0;
+            StreamReader strmV = null;
             try
             {
-                StreamReader strmV = File.OpenText("\\" + SDPath + "\\_TALVAVEL_\\OS\\version.cip");
+                strmV = File.OpenText("\\" + SDPath + "\\_TALVAVEL_\\OS\\version.cip");
                 string checkTemp = strmV.ReadLine();
                 string[] versionTemp = checkTemp.Split('.');
                 if (versionTemp[3] == "60")
@@ -259,6 +260,10 @@ namespace UpdateAgent
             }
             catch
             {
+                if (strmV != null)
+                {
+                    strmV.Close();
+                }
                 return false;
             }
             #endregion
@@ -269,15 +274,16 @@ namespace UpdateAgent
             {
                 fileList.Add(strmL.ReadLine());
             }
+            strmL.Close();
 
             for (int i = 0; i < fileList.Count; i++)
             {
-                if (fileList[i] == "FLASH.bin" && deviceType != MOBILE_DEVICE)
+                if (string.Compare(fileList[i], "FLASH.bin", true) == 0 && deviceType != MOBILE_DEVICE)
                 {
                     fileNotExistLabel.Text = "Unavailable Image";
                     return false;
                 }
-                else if (fileList[i] == "NK.bin" && deviceType != WINCE_DEVICE)
+                else if (string.Compare(fileList[i], "NK.bin", true) == 0 && deviceType != WINCE_DEVICE)
                 {
                     fileNotExistLabel.Text = "Unavailable Image";
                     return false;
@@ -288,8 +294,13 @@ namespace UpdateAgent
             RegistryKey pProfileKey = null, pRWNSKey = null;
             pProfileKey = Registry.LocalMachine;
             pRWNSKey = profileKey.OpenSubKey("Windows CE Tools", true);
-            string checkPlatformType = (string)pRWNSKey.GetValue("Platform");
-            pRWNSKey.Close();
+            // A device without the key has no platform to check the image against.
+            string checkPlatformType = null;
+            if (pRWNSKey != null)
+            {
+                checkPlatformType = (string)pRWNSKey.GetValue("Platform");
+                pRWNSKey.Close();
+            }
             pProfileKey.Close();
             if (checkPlatformType == "{733fbced-d7f5-46db-99d5-b96a8a7efdb8}" && updateImageType != WINCE_DEVICE)
             {
@@ -304,7 +315,7 @@ namespace UpdateAgent
 
             for (int i = 0; i < fileList.Count; i++)
             {
-                if (fileList[i] == "FLASH.bin" || fileList[i] == "NK.bin")
+                if (string.Compare(fileList[i], "FLASH.bin", true) == 0 || string.Compare(fileList[i], "NK.bin", true) == 0)
                 {
                     bChangeFlash = true;
                 }
@@ -408,7 +419,7 @@ namespace UpdateAgent
             }
 
             System.Threading.Thread.Sleep(1000);
-            return true;
+            return Directory.Exists("\\SYSTEM") && Directory.Exists("\\CAB");
         }
 
         private bool MountPartition(string arg)
@@ -419,6 +430,7 @@ namespace UpdateAgent
             process.StartInfo.Arguments = arg;
             process.StartInfo.UseShellExecute = false;
             bool result = process.Start();
+            process.Close();
 
             return result;
         }

@@ -44,6 +44,8 @@ namespace UpdateAgent
                 SystemParametersInfo(SPI_GETWORKAREA, 0, ref rectOld, SPIF_UPDATEINIFILE);
                 SystemParametersInfo(SPI_SETWORKAREA, 0, ref rect, SPIF_UPDATEINIFILE);
                 recttemp = rectOld;
+                // The call fills in left, top, right and bottom; the caller gets a Rectangle.
+                rectOld = Rectangle.FromLTRB(rectOld.X, rectOld.Y, rectOld.Width, rectOld.Height);
             }
             else
             {

@@ -82,7 +82,10 @@ namespace UpdateAgent
             {
                  Application.Run(new Form1());
             }
-            catch { }
+            catch (Exception err)
+            {
+                MessageBox.Show(err.Message);
+            }
         }
     }
 }

@@ -42,9 +42,8 @@ namespace EvlaZo
             set
             {
                 backgroundImage = value;
-                // The buffer is created only on the first assignment and sized from that image;
-                // later images reuse it. OnPaint and OnPaintBackground both draw into it, so they
-                // need an image to have been set first.
+                // The buffer is first made at the image's size; OnPaintBackground makes it again
+                // at the control's size, image or not, before OnPaint draws into it.
                 if (imageBuffer == null)
                     imageBuffer = new Bitmap(backgroundImage.Width, backgroundImage.Height);
             }
@@ -58,7 +57,8 @@ namespace EvlaZo
             set
             {
                 backgroundColor = value;
-                // A new brush is made on every set; the old one is not disposed here.
+                // A new brush is made on every set, and the old one is disposed.
+                backBrush.Dispose();
                 backBrush = new SolidBrush(backgroundColor);
             }
         }
@@ -102,6 +102,7 @@ namespace EvlaZo
             // Text is drawn over the background already in the buffer, and the whole buffer is
             // then copied to the screen in one step.
             Graphics g = Graphics.FromImage(imageBuffer);   // get image buffer
+            Brush textBrush = new SolidBrush(textColor);
 
             // With empty text, only the buffered background is copied to the screen.
             if (this.Text != "")
@@ -109,7 +110,7 @@ namespace EvlaZo
                 if (TextAlign == ContentAlignment.TopLeft)
                 {
                     // all painting to image buffer
-                    g.DrawString(Text, Font, new SolidBrush(textColor), ClientRectangle);
+                    g.DrawString(Text, Font, textBrush, ClientRectangle);
                 }
                 else
                 {
@@ -121,7 +122,7 @@ namespace EvlaZo
                         // Text wider than the control gives a negative left.
                         int left = Width / 2 - (int)strSize.Width / 2;  // find centered position
                         Rectangle rectangle = new Rectangle(this.ClientRectangle.Left + left, this.ClientRectangle.Top, (int)strSize.Width, this.ClientRectangle.Height);
-                        g.DrawString(Text, Font, new SolidBrush(textColor), rectangle);
+                        g.DrawString(Text, Font, textBrush, rectangle);
                     }
                     else
                     if (TextAlign == ContentAlignment.TopRight)
@@ -131,14 +132,18 @@ namespace EvlaZo
                         // text 40 wide gives left 60.
                         int left =(Width - (int)strSize.Width);
                         Rectangle rectangle = new Rectangle(this.ClientRectangle.Left + left, this.ClientRectangle.Top, (int)strSize.Width, this.ClientRectangle.Height);
-                        g.DrawString(Text, Font, new SolidBrush(textColor), rectangle);
+                        g.DrawString(Text, Font, textBrush, rectangle);
                     }
                 }
             }
             e.Graphics.DrawImage(imageBuffer, 0, 0);             // draw image to display
+            textBrush.Dispose();
+            g.Dispose();
         }
         protected override void OnPaintBackground(PaintEventArgs pevent)
         {
+            if (imageBuffer == null || imageBuffer.Size != this.Size)
+                imageBuffer = new Bitmap(Width, Height);
             Graphics g = Graphics.FromImage(imageBuffer);   // get image buffer
 
             // Clears the previous frame so an earlier caption or pressed look does not remain.
@@ -160,6 +165,7 @@ namespace EvlaZo
             }
             else
                 g.FillRectangle(backBrush, this.ClientRectangle); // fill background with color            
+            g.Dispose();
         }
         // returns the top left pixel as the background color of the image to draw
         Color ImageBackColor(Image image)

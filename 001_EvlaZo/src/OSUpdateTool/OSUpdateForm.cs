@@ -37,6 +37,7 @@ namespace OSUpdateTool
         private Label update_label;
         private ProgressBar update_progressBar;
         private bool bChangeFlash = false;
+        private bool bCancel = false;
         private bool bCleanFile = false;
         private ComboBoxEX SDcomboBox;
 
@@ -471,7 +472,8 @@ namespace OSUpdateTool
             update_label.Text = "Start update file...";
             SynchProgressBar(0);
             Cursor.Current = Cursors.WaitCursor;
-            // The controls stay locked until ChangeTransferName receives a final message.
+            // The controls stay locked until ChangeTransferName receives a final message, or
+            // UpdatePackages can't start the run.
             ItemDisable(false);
             UpdatePackages();
         }
@@ -581,12 +583,14 @@ namespace OSUpdateTool
         }
 
         /// <summary>
-        /// Events are reset so a stale Set cannot release the next run's WaitOne early.
+        /// Events are reset so a stale Set cannot release the next run's WaitOne early, and
+        /// bChangeFlash so an image of this run flags no later one.
         /// </summary>
         private void UpdateFinish()
         {
             m_stepEvent.Reset();
             m_step3Event.Reset();
+            bChangeFlash = false;
             bStartCheck = true;
             if (!usb_radioButton.Checked)
             {
@@ -703,6 +707,7 @@ namespace OSUpdateTool
                     bStartCheck = true;
                     rapi.RapiDisconnect();
                     update_label.Text = "";//文字
+                    ItemDisable(true);
                     update_button.Enabled = true;
                     return;
                 }
@@ -714,6 +719,7 @@ namespace OSUpdateTool
                     MessageBox.Show("No SD Card");
                     bStartCheck = true;
                     update_label.Text = "";//文字
+                    ItemDisable(true);
                     update_button.Enabled = true;
                     return;
                 }
@@ -753,7 +759,8 @@ namespace OSUpdateTool
         private void TransFile()
         {
             int iBinaryType = 0;
-            bool bCheckOK = false;
+            // With no image chosen there is no image to refuse.
+            bool bCheckOK = !image_checkbox.Checked;
             if (usb_radioButton.Checked)
             {
                 // SYSTEM is mounted before anything is written under \SYSTEM. It is unmounted near
@@ -880,7 +887,12 @@ namespace OSUpdateTool
                 m_step3Event.WaitOne();
             }
 
-            if (usb_radioButton.Checked)
+            if (bCancel)
+            {
+                // AsyncCopyFile has reported "Transfer Cancel" already.
+                bCancel = false;
+            }
+            else if (usb_radioButton.Checked)
             {
                 if (iConnectState == UNKNOW_TARGET)
                 {
@@ -1067,6 +1079,8 @@ namespace OSUpdateTool
 
         private void CopyFile(string filePath, string destFilePath)
         {
+            bool bFirstCall = !onceBool;
+            onceBool = true;
             foreach (string directory in Directory.GetDirectories(filePath))
             {
                 CopyFile(directory, destFilePath);
@@ -1075,9 +1089,8 @@ namespace OSUpdateTool
             foreach (string srcPath in Directory.GetFiles(filePath))
             {
                 sourceInfo = new FileInfo(srcPath);
-                // This match is case-sensitive, unlike the NK.bin and Flash.bin checks in
-                // TransFile.
-                if (sourceInfo.Name == "FLASH.bin" || sourceInfo.Name == "NK.bin")
+                // This match ignores case, like the NK.bin and Flash.bin checks in TransFile.
+                if (string.Compare(sourceInfo.Name, "FLASH.bin", true) == 0 || string.Compare(sourceInfo.Name, "NK.bin", true) == 0)
                 {
                     if (usb_radioButton.Checked)
                     {
@@ -1094,9 +1107,10 @@ namespace OSUpdateTool
             }
 
             // Subdirectories are walked first, and their files go flat into the same destination.
+            // Only the first call starts the chain, once its subfolders have added their files.
             // onceBool keeps the chain from starting twice in one run. ChangeTransferName resets
             // it on every final or per-stage message.
-            if (!onceBool)
+            if (bFirstCall)
             {
                 iImageFileCount = fileArray.Count;
                 TransferFile(destFilePath);
@@ -1201,8 +1215,8 @@ namespace OSUpdateTool
         /// <summary>
         /// Starts copying one file. After the first read is issued it returns, and AsyncCopyFile
         /// carries the copy on. On USB a failed create deletes the target and tries once more. A
-        /// second failure marks the device unconnected, restarts polling and sets m_stepEvent so
-        /// TransFile is not left waiting.
+        /// second failure marks the device unconnected, restarts polling and sets m_stepEvent and
+        /// m_step3Event so TransFile is not left waiting.
         /// </summary>
         private void FileCopy(string fileFullPath, string destFullPath)
         {
@@ -1225,6 +1239,7 @@ namespace OSUpdateTool
                         rapi.RapiCloseHandle(fileHandle);
                         iConnectState = 0;
                         m_stepEvent.Set();
+                        m_step3Event.Set();
                         bStartCheck = true;
                         return;
                     }
@@ -1262,7 +1277,7 @@ namespace OSUpdateTool
         private void AsyncCopyFile(IAsyncResult ar)
         {
             // A zero-length source ends up here. The run is reported as "Transfer Cancel", the
-            // streams are closed and the extract folder is deleted.
+            // streams are closed, the extract folder is deleted and TransFile ends the run.
             if (fileSize == 0)
             {
                 this.Invoke(new InvokeFileName(ChangeTransferName), new object[] { "Transfer Cancel" });
@@ -1279,7 +1294,19 @@ namespace OSUpdateTool
                 {
                     fileWriteStream.Close();
                 }                
-                DeleteTempFile(unzipPath);
+                // A splash alone extracts nothing.
+                if (unzipPath != "")
+                {
+                    DeleteTempFile(unzipPath);
+                    unzipPath = "";
+                }
+                // TransFile skips the stages left, reports nothing more and neither flags nor
+                // cold-boots the device.
+                bCancel = true;
+                bChangeFlash = false;
+                bStartCheck = true;
+                m_stepEvent.Set();
+                m_step3Event.Set();
                 return;
             }
             int numBytesRead = 0;
