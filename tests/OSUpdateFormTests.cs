@@ -266,7 +266,7 @@ namespace OSUpdate.Tests
             string card = Files.NewFolder("card");
             WriteCard(card, Files.Package("1.0.0.60", "NK.bin"), Files.Splash());
             // UpdatePackages copies these from beside OSUpdateTool.exe, which here is the test host.
-            string tool = Path.GetDirectoryName(typeof(OSUpdateForm).Assembly.Location).Replace(Path.Combine("tests", "bin"), Path.Combine("001_EvlaZo", "src", "OSUpdateTool", "bin"));
+            string tool = Path.GetDirectoryName(typeof(OSUpdateForm).Assembly.Location).Replace(Path.Combine("tests", "bin"), Path.Combine("src", "OSUpdateTool", "bin"));
             Assert.True(File.Exists(Path.Combine(tool, "UpdateAgent.exe")));
             Assert.True(File.Exists(Path.Combine(tool, "UpdateAgent.xml")));
 
