@@ -87,7 +87,7 @@ namespace OSUpdateTool
         private long readPosition;
         private long fileSize;
         private IntPtr fileHandle;
-        private int transferNumner;
+        private int bytesWritten;
         private long fileRead;
         private int iResult = 0; 
         #endregion
@@ -608,9 +608,9 @@ namespace OSUpdateTool
             {
                 if (bStartCheck)
                 {
-                    bool bTmp = rapi.RapiConnect();
+                    bool bConnect = rapi.RapiConnect();
                     rapi.RapiDisconnect();
-                    if (bTmp)
+                    if (bConnect)
                     {
                         ReadReg(ref iConnectState);
                     }
@@ -631,15 +631,15 @@ namespace OSUpdateTool
         private void ReadReg(ref int target)
         {
             RegistryKey hKey = null;
-            uint Param0;
+            uint hToolsKey;
             string tmpString = "";
             rapi.RapiConnect();
             hKey = Registry.LocalMachine;
-            rapi.RapiRegOpenKey(hKey, "Windows CE Tools", out Param0);
-            int a = 0;
+            rapi.RapiRegOpenKey(hKey, "Windows CE Tools", out hToolsKey);
+            int valueType = 0;
             byte[] value = new byte[256];
-            int y = value.Length;
-            rapi.RapiRegGetValue(Param0, "Platform", 0, ref a, value, ref y);
+            int valueSize = value.Length;
+            rapi.RapiRegGetValue(hToolsKey, "Platform", 0, ref valueType, value, ref valueSize);
             tmpString = System.Text.Encoding.Unicode.GetString(value).Trim(new Char[] { '\0' });
             if (tmpString == "{8786CEC0-7256-413A-BAA3-39B5F435A826}")
             {
@@ -657,7 +657,7 @@ namespace OSUpdateTool
             {
                 target = UNKNOW_TARGET;
             }
-            rapi.RapiRegCloseKey(Param0);
+            rapi.RapiRegCloseKey(hToolsKey);
             rapi.RapiDisconnect();
         }
 
@@ -1021,7 +1021,7 @@ namespace OSUpdateTool
 
         /// <summary>
         /// Reads the whole PC file into memory and compares the device copy against it in 4096-byte
-        /// chunks. sameFile turns true on the first differing byte and stops the loop. The result
+        /// chunks. bDifferent turns true on the first differing byte and stops the loop. The result
         /// is true only when no byte differed and the device length equals the PC length.
         /// </summary>
         private bool CheckFlash(string path, string imageBin)
@@ -1033,7 +1033,7 @@ namespace OSUpdateTool
             pcBinaryStream.Read(pcData, 0, (int)pcBinaryStream.Length);
             int ceLength = 0;
             long totalCeLength = 0;
-            bool sameFile = false;
+            bool bDifferent = false;
             IntPtr handle = rapi.RapiCreateFile(@"\SYSTEM\" + imageBin, 1, 3);
             if (handle != (IntPtr)(-1))
             {
@@ -1045,7 +1045,7 @@ namespace OSUpdateTool
                         {
                             if (ceData[i] != pcData[totalCeLength + i])
                             {
-                                sameFile = true;
+                                bDifferent = true;
                                 break;
                             }
                         }
@@ -1060,9 +1060,9 @@ namespace OSUpdateTool
                     catch
                     { }
                 }
-                while (!sameFile && Convert.ToBoolean(ceLength));
+                while (!bDifferent && Convert.ToBoolean(ceLength));
                 rapi.RapiCloseHandle(handle);
-                if (!sameFile)
+                if (!bDifferent)
                 {
                     if (totalCeLength == pcBinaryStream.Length)
                     {
@@ -1237,7 +1237,7 @@ namespace OSUpdateTool
                     {
                         fileReadStream.Close();
                         rapi.RapiCloseHandle(fileHandle);
-                        iConnectState = 0;
+                        iConnectState = UNKNOW_TARGET;
                         m_stepEvent.Set();
                         m_step3Event.Set();
                         bStartCheck = true;
@@ -1318,7 +1318,7 @@ namespace OSUpdateTool
             }
             if (usb_radioButton.Checked)
             {
-                iResult=rapi.RapiWriteFile(fileHandle, buffer, buffer.Length, ref transferNumner);
+                iResult=rapi.RapiWriteFile(fileHandle, buffer, buffer.Length, ref bytesWritten);
                  
             }
             else
