@@ -178,10 +178,6 @@ namespace UpdateAgent
 
         private void CheckOS()
         {
-            OperatingSystem os = new OperatingSystem(Environment.OSVersion.Platform, Environment.OSVersion.Version);
-            PlatformID platform = os.Platform;
-            Version version = os.Version;
-
             string deviceName = SystemSettings.Platform.ToString();
             if (deviceName.CompareTo("WinCE") > 0)
             {
@@ -223,17 +219,17 @@ namespace UpdateAgent
         private bool UpdateFile()
         {
             RegistryKey profileKey = null;
-            RegistryKey RWNSKey = null;
+            RegistryKey sdMemoryKey = null;
             profileKey = Registry.LocalMachine;
 
-            RWNSKey = profileKey.OpenSubKey("System\\StorageManager\\Profiles\\SDMemory", true);
-            if (RWNSKey == null)
+            sdMemoryKey = profileKey.OpenSubKey("System\\StorageManager\\Profiles\\SDMemory", true);
+            if (sdMemoryKey == null)
             {
                 profileKey.Close();
                 return false;
             }
-            SDPath = RWNSKey.GetValue("Folder").ToString();
-            RWNSKey.Close();
+            SDPath = sdMemoryKey.GetValue("Folder").ToString();
+            sdMemoryKey.Close();
 
             if (!File.Exists("\\" + SDPath + "\\_TALVAVEL_\\OS\\FL"))
             {
@@ -291,15 +287,15 @@ namespace UpdateAgent
             }
            
 
-            RegistryKey pProfileKey = null, pRWNSKey = null;
+            RegistryKey pProfileKey = null, ceToolsKey = null;
             pProfileKey = Registry.LocalMachine;
-            pRWNSKey = profileKey.OpenSubKey("Windows CE Tools", true);
+            ceToolsKey = profileKey.OpenSubKey("Windows CE Tools", true);
             // A device without the key has no platform to check the image against.
             string checkPlatformType = null;
-            if (pRWNSKey != null)
+            if (ceToolsKey != null)
             {
-                checkPlatformType = (string)pRWNSKey.GetValue("Platform");
-                pRWNSKey.Close();
+                checkPlatformType = (string)ceToolsKey.GetValue("Platform");
+                ceToolsKey.Close();
             }
             pProfileKey.Close();
             if (checkPlatformType == "{733fbced-d7f5-46db-99d5-b96a8a7efdb8}" && updateImageType != WINCE_DEVICE)
@@ -396,9 +392,9 @@ namespace UpdateAgent
             else
             {
                 buffer = new byte[fileLength];
-                int tv = fileReadStream.Read(buffer, 0, (int)fileLength);
-                fileWriteStream.Write(buffer, 0, tv);
-                readPosition = readPosition + tv;
+                int readLength = fileReadStream.Read(buffer, 0, (int)fileLength);
+                fileWriteStream.Write(buffer, 0, readLength);
+                readPosition = readPosition + readLength;
                 InvokeProgress progress = new InvokeProgress(SynchProgressBar);
                 this.Invoke(progress, new object[] { (int)(readPosition * 100 / fileTotalSize) });
             }
