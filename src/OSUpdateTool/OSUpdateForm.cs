@@ -1277,7 +1277,7 @@ namespace OSUpdateTool
         private void AsyncCopyFile(IAsyncResult ar)
         {
             // A zero-length source ends up here. The run is reported as "Transfer Cancel", the
-            // streams are closed, the extract folder is deleted and TransFile ends the run.
+            // streams are closed, and TransFile ends the run and deletes the extract folder.
             if (fileSize == 0)
             {
                 this.Invoke(new InvokeFileName(ChangeTransferName), new object[] { "Transfer Cancel" });
@@ -1294,12 +1294,6 @@ namespace OSUpdateTool
                 {
                     fileWriteStream.Close();
                 }                
-                // A splash alone extracts nothing.
-                if (unzipPath != "")
-                {
-                    DeleteTempFile(unzipPath);
-                    unzipPath = "";
-                }
                 // TransFile skips the stages left, reports nothing more and neither flags nor
                 // cold-boots the device.
                 bCancel = true;
