@@ -1114,7 +1114,6 @@ namespace OSUpdateTool
             {
                 iImageFileCount = fileArray.Count;
                 TransferFile(destFilePath);
-                onceBool = true;
             }
         }
         /// <summary>

@@ -145,7 +145,6 @@ namespace UpdateAgent
             if (bFirstCall)
             {
                 TransferHPFile();
-                onceBool = true;
             }
         }
 
